@@ -1,0 +1,274 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using AutoUpdate.Helpers;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Timers;
+
+namespace AutoUpdate;
+
+public partial class UpdationForm : Window
+{
+    /// <summary>
+    /// Download status variable declaration.
+    /// </summary>
+    public bool status;
+    public static StackPanel updatePanel;
+    public static StackPanel failedPanel;
+    public UpdationForm()
+    {
+        InitializeComponent();
+        updatePanel = this.FindControl<StackPanel>("update");
+        failedPanel = this.FindControl<StackPanel>("failed");
+
+        if (updatePanel != null)
+        {
+            updatePanel.IsVisible = true;
+        }
+        if (failedPanel != null)
+        {
+            // failed
+            failedPanel.IsVisible = false;
+        }
+
+        // Best-effort cleanup of self-updater artifacts.
+        try
+        {
+            var installDir = ClientLaunchHelper.GetInstallDirectory();
+            if (!string.IsNullOrWhiteSpace(installDir))
+            {
+                string currentDir = installDir;
+                string exe = Path.Combine(currentDir, "Autoupdate-Updater.exe");
+                string pdb = Path.Combine(currentDir, "Autoupdate-Updater.pdb");
+                if (File.Exists(exe)) { File.Delete(exe); AutoUpdate.logger.WriteLog($"Deleted {exe}"); }
+                if (File.Exists(pdb)) { File.Delete(pdb); AutoUpdate.logger.WriteLog($"Deleted {pdb}"); }
+            }
+        }
+        catch (Exception ex)
+        {
+            AutoUpdate.logger.WriteLog("Failed to delete updater exe/pdb: " + ex.Message);
+        }
+
+        // Starting Download
+        DoInBackground();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    public void DoInBackground()
+    {
+        try
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                //Download url for windows
+                string url = @"https://downloads.example/updations/dotnet/windows/Talviren-Updation.zip";
+                string folderPath = AutoUpdate.talviren + "/temp";
+                if (Directory.Exists(folderPath))
+                {
+                    Directory.Delete(folderPath, true);
+                }
+                Directory.CreateDirectory(folderPath);
+
+
+                var zipFilePath = folderPath + "/Talviren-Updation.zip";
+
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadProgressChanged += ProgressChange;
+                    webClient.DownloadFileCompleted += (s, e) =>
+                    {
+                        if (e.Error != null)
+                        {
+                            AutoUpdate.logger.WriteLog($"Download error: {e.Error}");
+                        }
+                    };
+            
+                    // Start the asynchronous download.
+                    webClient.DownloadFileAsync(new Uri(url), zipFilePath);
+                }
+
+            }
+            else
+            {
+
+                var talviren = "/tmp/Talviren-Client";
+                var talvirenPdb = "/tmp/Talviren-Client.pdb";
+
+                //Download url for Linux
+                string urlLinux = "https://downloads.example/updations/dotnet/linux/Talviren-Client";
+                string urlLinuxPdb = "https://downloads.example/updations/dotnet/linux/Talviren-Client.pdb";
+
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadProgressChanged += ProgressChange;
+                    webClient.DownloadFileAsync(new Uri(urlLinux), talviren);
+                }
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadFileAsync(new Uri(urlLinuxPdb), talvirenPdb);
+                }
+
+            }
+        }
+        catch (Exception ex)
+        {
+            AutoUpdate.logger.WriteLog("UpdationForm.DoInBackground:" + ex.Message);
+            // Fall back to starting the installed client
+            ClientLaunchHelper.StartTalvirenClient();
+            Dispatcher.UIThread.Post(() =>
+            {
+                updatePanel.IsVisible = false;
+                failedPanel.IsVisible = true;
+            });
+
+        }
+    }
+
+    public void ProgressChange(object sender, ProgressChangedEventArgs e)
+    {
+
+        try
+        {
+            var SoftwareProgressBar = this.FindControl<ProgressBar>("progress");
+
+            if (SoftwareProgressBar != null)
+            {              
+                SoftwareProgressBar.Value = e.ProgressPercentage;
+            }
+            AutoUpdate.staticPercentage = e.ProgressPercentage;
+
+            if (AutoUpdate.staticPercentage == 100 && AutoUpdate.isInternet)
+            {
+#pragma warning disable
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                {
+                    var talviren = "chmod  +x /usr/local/bin/Talviren-Client/Talviren-Client";
+                    Process UpdateTime = new Process();
+                    UpdateTime.StartInfo = new ProcessStartInfo
+                    {
+                        FileName = "/bin/bash",
+                        Arguments = "-c \"" + talviren + "\"",
+                        RedirectStandardOutput = true,
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    };
+                    UpdateTime.Start();
+                    UpdateTime.WaitForExit();
+                }
+
+                else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && AutoUpdate.staticPercentage == 100)
+                {
+                    var folderPath = AutoUpdate.talviren + "/temp";
+                    var zipFilePath = folderPath + "/Talviren-Updation.zip";
+
+                    if (File.Exists(zipFilePath))
+                    {
+                        AutoUpdate.logger.WriteLog("Extracting " + Path.GetFileName(zipFilePath));
+                        try
+                        {
+                            // Extract the contents
+                            ZipFile.ExtractToDirectory(zipFilePath, folderPath, overwriteFiles: true);
+
+                            // Delete the zip file
+                            File.Delete(zipFilePath);
+                        }
+                        catch (Exception ex)
+                        {
+                            AutoUpdate.logger.WriteLog("Extraction failed: " + ex.Message);
+                        }
+                    }
+                }
+#pragma warning restore
+
+                if (!AutoUpdate.CopyFile())
+                {
+                    ClientLaunchHelper.StartTalvirenClient();
+                    updatePanel.IsVisible = false;
+                    failedPanel.IsVisible = true;
+                    return;
+                }
+
+                AutoUpdate.logger.WriteLog("Talviren Application updated successfully");
+                ClientLaunchHelper.StartTalvirenClient();
+
+                var installDir = ClientLaunchHelper.GetInstallDirectory();
+                bool hasUpdaterInstalled = false;
+                if (!string.IsNullOrWhiteSpace(installDir))
+                {
+                    hasUpdaterInstalled = File.Exists(Path.Combine(installDir, "Autoupdate-Updater.exe"));
+                }
+
+                var success = new SuccessMesg();
+
+                if (hasUpdaterInstalled)
+                {
+                    // We'll still show the success window briefly.
+                    AutoUpdate.logger.WriteLog("Self-updater found. launching updater.");
+                    ClientLaunchHelper.TryStartAutoUpdateUpdaterIfPresent();
+
+                    Close();
+                    success.Show();
+
+                    // Auto-close success window after 2s
+                    var timer = new System.Timers.Timer(2000); // 2 sec
+                    timer.Elapsed += (s, e) =>
+                    {
+                        timer.Stop();
+                        timer.Dispose();
+                        AutoUpdate.logger.WriteLog("Auto Close Success Message window after 2 seconds");
+                        Dispatcher.UIThread.Post(() => { success.Close(); Environment.Exit(0); });
+                    };
+
+                    timer.AutoReset = false;
+                    timer.Start();
+                    return;
+                }
+
+                Close();
+                success.Show();
+
+            }
+
+        }
+        catch (Exception ex)
+        {
+            AutoUpdate.logger.WriteLog("UpdationForm.ProgressChange:" + ex.Message);
+            // Fall back to starting the installed client
+            ClientLaunchHelper.StartTalvirenClient();
+            Dispatcher.UIThread.Post(() =>
+            {
+                updatePanel.IsVisible = false;
+                failedPanel.IsVisible = true;
+            });
+
+        }
+
+    }
+
+
+
+    private void CloseButtonClicked(object sender, RoutedEventArgs e)
+    {
+        // close the window and exit
+        Close(); 	
+		Environment.Exit(0);
+    }
+
+    private void TitleBar_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        BeginMoveDrag(e);
+    }
+}

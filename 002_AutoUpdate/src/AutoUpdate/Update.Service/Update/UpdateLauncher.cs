@@ -1,0 +1,8 @@
+namespace Talviren.UpdateService.Update;
+
+internal enum UpdateLaunchResult
+{
+    Started,
+    AlreadyRunning,
+    Failed
+}
