@@ -71,10 +71,11 @@ public partial class UpdationForm : Window
     {
         try
         {
+            string server = Environment.GetEnvironmentVariable("TALVIREN_UPDATE_SERVER") ?? "https://downloads.example";
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 //Download url for windows
-                string url = @"https://downloads.example/updations/dotnet/windows/Talviren-Updation.zip";
+                string url = server + @"/updations/dotnet/windows/Talviren-Updation.zip";
                 string folderPath = AutoUpdate.talviren + "/temp";
                 if (Directory.Exists(folderPath))
                 {
@@ -108,8 +109,8 @@ public partial class UpdationForm : Window
                 var talvirenPdb = "/tmp/Talviren-Client.pdb";
 
                 //Download url for Linux
-                string urlLinux = "https://downloads.example/updations/dotnet/linux/Talviren-Client";
-                string urlLinuxPdb = "https://downloads.example/updations/dotnet/linux/Talviren-Client.pdb";
+                string urlLinux = server + "/updations/dotnet/linux/Talviren-Client";
+                string urlLinuxPdb = server + "/updations/dotnet/linux/Talviren-Client.pdb";
 
                 using (WebClient webClient = new WebClient())
                 {
@@ -155,7 +156,7 @@ public partial class UpdationForm : Window
 #pragma warning disable
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    var talviren = "chmod  +x /usr/local/bin/Talviren-Client/Talviren-Client";
+                    var talviren = "chmod  +x /tmp/Talviren-Client";
                     Process UpdateTime = new Process();
                     UpdateTime.StartInfo = new ProcessStartInfo
                     {
