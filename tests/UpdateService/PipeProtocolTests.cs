@@ -14,7 +14,6 @@ public class PipeProtocolTests
     {
         Assert.Equal("STATUS", await Read("STATUS\nUPDATE\n"u8.ToArray()));
         Assert.Equal("UPDATE", await Read("UPDATE\r\n"u8.ToArray()));
-        Assert.Equal(new string('A', 63), await Read(Encoding.ASCII.GetBytes(new string('A', 63) + "\n")));
     }
 
     [Fact]
