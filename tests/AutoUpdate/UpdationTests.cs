@@ -68,18 +68,24 @@ public class UpdationTests
         Assert.Contains("Talviren Application updated successfully", log);
     }
 
-    [AvaloniaFact]
-    public void StalledDownload_ShowsFailedPanel_AndStartsInstalledClient()
+    [AvaloniaTheory]
+    [InlineData(false, 20)] // a server that never answers: failed by the 10 s stall check
+    [InlineData(true, 5)] // a server that answers 404: failed by the download error, at once
+    public void FailedDownload_ShowsFailedPanel_AndStartsInstalledClientOnce(bool answers, int seconds)
     {
         Install(Client, ClientScript("installed"));
-        Environment.SetEnvironmentVariable("TALVIREN_UPDATE_SERVER", $"http://127.0.0.1:{FreePort()}");
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var server = Serve([], out var baseUrl);
+        Environment.SetEnvironmentVariable("TALVIREN_UPDATE_SERVER", answers ? baseUrl : $"http://{silent.LocalEndpoint}");
 
         new Updater().Updation();
-        TestApp.WaitUntil(() => UpdationForm.failedPanel.IsVisible, 20);
+        TestApp.WaitUntil(() => UpdationForm.failedPanel.IsVisible, seconds);
 
         Assert.True(UpdationForm.failedPanel.IsVisible);
         Assert.False(UpdationForm.updatePanel.IsVisible);
-        TestApp.WaitUntil(() => File.Exists(marker), 5);
+        silent.Stop();
+        TestApp.WaitUntil(() => false, 11); // the stall check has woken up by now
         Assert.Equal("installed", File.ReadAllText(marker).Trim());
     }
 

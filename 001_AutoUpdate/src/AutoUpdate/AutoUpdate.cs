@@ -44,7 +44,7 @@ namespace AutoUpdate
                         System.Threading.Thread.Sleep(10000);
                         if (percentage == staticPercentage)
                         {
-                            isInternet = false;
+                            if (!Interlocked.Exchange(ref isInternet, false)) break; // a download error has already failed it
                             Dispatcher.UIThread.Post(() =>
                             {
 

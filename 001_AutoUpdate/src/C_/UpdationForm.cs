@@ -89,13 +89,7 @@ public partial class UpdationForm : Window
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.DownloadProgressChanged += ProgressChange;
-                    webClient.DownloadFileCompleted += (s, e) =>
-                    {
-                        if (e.Error != null)
-                        {
-                            AutoUpdate.logger.WriteLog($"Download error: {e.Error}");
-                        }
-                    };
+                    webClient.DownloadFileCompleted += DownloadCompleted;
             
                     // Start the asynchronous download.
                     webClient.DownloadFileAsync(new Uri(url), zipFilePath);
@@ -115,6 +109,7 @@ public partial class UpdationForm : Window
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.DownloadProgressChanged += ProgressChange;
+                    webClient.DownloadFileCompleted += DownloadCompleted;
                     webClient.DownloadFileAsync(new Uri(urlLinux), talviren);
                 }
                 using (WebClient webClient = new WebClient())
@@ -138,6 +133,24 @@ public partial class UpdationForm : Window
         }
     }
 
+    // The file is whole and closed only now: the install runs from here, not from the last progress report.
+    private void DownloadCompleted(object sender, AsyncCompletedEventArgs e)
+    {
+        if (e.Error != null)
+        {
+            AutoUpdate.logger.WriteLog($"Download error: {e.Error}");
+            // Unless the stall check has already given up, fall back to the installed client.
+            if (System.Threading.Interlocked.Exchange(ref AutoUpdate.isInternet, false))
+            {
+                ClientLaunchHelper.StartTalvirenClient();
+                updatePanel.IsVisible = false;
+                failedPanel.IsVisible = true;
+            }
+            return;
+        }
+        ProgressChange(sender, new ProgressChangedEventArgs(100, e));
+    }
+
     public void ProgressChange(object sender, ProgressChangedEventArgs e)
     {
 
@@ -151,7 +164,7 @@ public partial class UpdationForm : Window
             }
             AutoUpdate.staticPercentage = e.ProgressPercentage;
 
-            if (AutoUpdate.staticPercentage == 100 && AutoUpdate.isInternet)
+            if (e.UserState is AsyncCompletedEventArgs && AutoUpdate.isInternet)
             {
 #pragma warning disable
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
