@@ -41,7 +41,7 @@ namespace AutoUpdate
                     try
                     {
                         long percentage = staticPercentage;
-                        System.Threading.Thread.Sleep(10000);
+                        Thread.Sleep(10000);
                         if (percentage == staticPercentage)
                         {
                             if (!Interlocked.Exchange(ref isInternet, false)) break; // a download error has already failed it
@@ -77,13 +77,13 @@ namespace AutoUpdate
                 {
 
                     try {
-                        string chmodCommand = $"cp -rf {"/tmp/Talviren-Client"} {"/usr/local/bin/Talviren-Client/Talviren-Client"}";
+                        string copyCommand = "cp -rf /tmp/Talviren-Client /usr/local/bin/Talviren-Client/Talviren-Client";
                         var process = new Process
                         {
                             StartInfo = new ProcessStartInfo
                             {
                                 FileName = "/bin/bash",
-                                Arguments = $"-c \"{chmodCommand}\"",
+                                Arguments = $"-c \"{copyCommand}\"",
                                 RedirectStandardOutput = true,
                                 UseShellExecute = false,
                                 CreateNoWindow = true

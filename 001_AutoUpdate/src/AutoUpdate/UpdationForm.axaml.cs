@@ -46,9 +46,8 @@ public partial class UpdationForm : Window
             var installDir = ClientLaunchHelper.GetInstallDirectory();
             if (!string.IsNullOrWhiteSpace(installDir))
             {
-                string currentDir = installDir;
-                string exe = Path.Combine(currentDir, "Autoupdate-Updater.exe");
-                string pdb = Path.Combine(currentDir, "Autoupdate-Updater.pdb");
+                string exe = Path.Combine(installDir, "Autoupdate-Updater.exe");
+                string pdb = Path.Combine(installDir, "Autoupdate-Updater.pdb");
                 if (File.Exists(exe)) { File.Delete(exe); AutoUpdate.logger.WriteLog($"Deleted {exe}"); }
                 if (File.Exists(pdb)) { File.Delete(pdb); AutoUpdate.logger.WriteLog($"Deleted {pdb}"); }
             }
@@ -99,8 +98,8 @@ public partial class UpdationForm : Window
             else
             {
 
-                var talviren = "/tmp/Talviren-Client";
-                var talvirenPdb = "/tmp/Talviren-Client.pdb";
+                var clientPath = "/tmp/Talviren-Client";
+                var clientPdbPath = "/tmp/Talviren-Client.pdb";
 
                 //Download url for Linux
                 string urlLinux = server + "/updations/dotnet/linux/Talviren-Client";
@@ -110,11 +109,11 @@ public partial class UpdationForm : Window
                 {
                     webClient.DownloadProgressChanged += ProgressChange;
                     webClient.DownloadFileCompleted += DownloadCompleted;
-                    webClient.DownloadFileAsync(new Uri(urlLinux), talviren);
+                    webClient.DownloadFileAsync(new Uri(urlLinux), clientPath);
                 }
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.DownloadFileAsync(new Uri(urlLinuxPdb), talvirenPdb);
+                    webClient.DownloadFileAsync(new Uri(urlLinuxPdb), clientPdbPath);
                 }
 
             }
@@ -156,11 +155,11 @@ public partial class UpdationForm : Window
 
         try
         {
-            var SoftwareProgressBar = this.FindControl<ProgressBar>("progress");
+            var progressBar = this.FindControl<ProgressBar>("progress");
 
-            if (SoftwareProgressBar != null)
+            if (progressBar != null)
             {              
-                SoftwareProgressBar.Value = e.ProgressPercentage;
+                progressBar.Value = e.ProgressPercentage;
             }
             AutoUpdate.staticPercentage = e.ProgressPercentage;
 
@@ -169,18 +168,18 @@ public partial class UpdationForm : Window
 #pragma warning disable
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    var talviren = "chmod  +x /tmp/Talviren-Client";
-                    Process UpdateTime = new Process();
-                    UpdateTime.StartInfo = new ProcessStartInfo
+                    var chmodCommand = "chmod  +x /tmp/Talviren-Client";
+                    Process chmodProcess = new Process();
+                    chmodProcess.StartInfo = new ProcessStartInfo
                     {
                         FileName = "/bin/bash",
-                        Arguments = "-c \"" + talviren + "\"",
+                        Arguments = "-c \"" + chmodCommand + "\"",
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
                     };
-                    UpdateTime.Start();
-                    UpdateTime.WaitForExit();
+                    chmodProcess.Start();
+                    chmodProcess.WaitForExit();
                 }
 
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && AutoUpdate.staticPercentage == 100)
